@@ -191,9 +191,9 @@ public sealed class Host : IDisposable
             else if (d.Kind == "label" ? seen.Add(text) : !d.Tint.IsWhite) Print($"{(d.Kind == "label" ? "«" + text + "»" : d.Kind)} @{d.Rect}{tint}");
         }
         Player me = Player.m_localPlayer;
-        bool input = me != null && me.TakeInput() && me.GetComponent<PlayerController>().TakeInput();
+        string input = me == null ? "no player" : $"controller {(me.GetComponent<PlayerController>().TakeInput() ? "yes" : "no")}, player {(me.TakeInput() ? "yes" : "no")}";
         var bars = _world.Select(go => go.GetComponent<EnemyHud>()).FirstOrDefault(h => h != null)?.ShownBars() ?? Enumerable.Empty<string>();
-        Print($"cursor {Cursor.lockState}, {(Cursor.visible ? "visible" : "hidden")}; game takes input: {(input ? "yes" : "no")}; "
+        Print($"cursor {Cursor.lockState}, {(Cursor.visible ? "visible" : "hidden")}; game takes input: {input}; "
               + $"game bars over: {string.Join(", ", bars)}; fonts: {string.Join(", ", fonts)}");
     }
 

@@ -10,13 +10,13 @@ namespace PartyPlus.Tests
         public void OpenMenuBlocksGameInputAndFreesTheCursor()
         {
             using var s = new Session(null, "start Midgard Alice");
-            Assert.Contains("cursor Locked, hidden; game takes input: yes", s.Run("screen"));
+            Assert.Contains("cursor Locked, hidden; game takes input: controller yes, player yes", s.Run("screen"));
             s.Run("key P", "hold W", "wait 1");
-            Assert.Contains("cursor None, visible; game takes input: no", s.Run("screen"));
+            Assert.Contains("cursor None, visible; game takes input: controller no, player no", s.Run("screen"));
             Assert.Equal(0f, Player.m_localPlayer.transform.position.z);
 
             s.Run("key P", "wait 1", "release W");
-            Assert.Contains("cursor Locked, hidden; game takes input: yes", s.Run("screen"));
+            Assert.Contains("cursor Locked, hidden; game takes input: controller yes, player yes", s.Run("screen"));
             Assert.True(Player.m_localPlayer.transform.position.z > 4f);
         }
 

@@ -75,7 +75,11 @@ namespace PartyPlus.Tests
                 s.Run("wait 0.1");
                 Assert.True(PartyNet.Registered);
                 Assert.Contains("no handler for RPC PartyPlus_Invite", Deliver(s, server, "PartyPlus_Invite", "Bob"));
-                Assert.Equal("", Deliver(s, bob, "PartyPlus_Message", "подделка"));
+                var forged = new ZPackage();
+                forged.Write(1);
+                forged.Write("Bob");
+                Deliver(s, bob, "PartyPlus_State", forged);
+                Assert.False(PartyClient.InParty);
                 Assert.Contains("[TopLeft] с сервера", Deliver(s, server, "PartyPlus_Message", "с сервера"));
                 s.Run("key P");
                 Assert.Contains("-> server: PartyPlus_Invite(Bob)", s.Click("Пригласить", "Bob"));

@@ -99,6 +99,8 @@ namespace PartyPlus.Tests
             Assert.Contains("[TopLeft] Слишком далеко для пинга (макс. 150 м)", s.Run("look 0 50 -100", "wait 0.2", "key Mouse2"));
             s.Run("wait 8");
             Assert.DoesNotContain(Engine.Record, d => d.Text == "▼");
+            string label = new string('я', 60);
+            Assert.Contains($"-> Bob: PartyPlus_PingShow(Bob, (1.0, 0.0, 5.0), {label.Substring(0, 48)})", s.Run($"rpc Bob Ping 1 0 5 {label}"));
         }
 
         [Fact]
@@ -155,7 +157,9 @@ namespace PartyPlus.Tests
             Assert.Equal(1.5f, PartyPlusPlugin.PingScale.Value);
             s.Run($"slide {s.Slider(1)} 0.85");
             Assert.Equal(0.25f, PartyPlusPlugin.PingOpacity.Value, 3);
-            Assert.Contains("«75%»", s.Run("screen"));
+            string shown = s.Run("screen");
+            Assert.Contains("«75%»", shown);
+            Assert.Contains("slider «» 0.85 (0.1..1)", shown);
 
             int yellow = Engine.Record.SkipWhile(d => d.Text != "Цвет полосы HP").Where(d => d.Kind == "button").ElementAt(3).Control;
             s.Run("click " + yellow);

@@ -57,6 +57,7 @@ namespace PartyPlus.Tests
         {
             if (!Directory.Exists(ConfigDir)) return;
             Host.Dispose();
+            foreach (KeyCode key in Enum.GetValues<KeyCode>()) Engine.Release(key);
             global::Console.m_visible = TextInput.m_visible = Menu.m_visible = InventoryGui.m_visible = StoreGui.m_visible = Minimap.m_open = false;
             System.Console.SetOut(_console);
             Directory.Delete(ConfigDir, true);
