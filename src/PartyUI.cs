@@ -501,10 +501,9 @@ namespace PartyPlus
             GUILayout.Label(format(entry.Value), ValheimTheme.Label, GUILayout.Width(48));
             GUILayout.EndHorizontal();
 
-            // Snap to steps of 0.05: 0.737 becomes 0.75.
-            v = Mathf.Round(v * 20f) / 20f;
-            // Write only on a real change so config is not saved on every GUI event.
-            if (Mathf.Abs(v - entry.Value) > 0.001f) entry.Value = v;
+            // Write only when the slider moved, so config is not saved on every GUI event and an
+            // untouched value stays as set. A moved value snaps to steps of 0.05: 0.737 becomes 0.75.
+            if (Mathf.Abs(v - entry.Value) > 0.001f) entry.Value = Mathf.Round(v * 20f) / 20f;
         }
 
         private static void ColorPicker(ConfigEntry<Color> entry)
@@ -539,9 +538,9 @@ namespace PartyPlus
             float v = GUILayout.HorizontalSlider(value, 0f, 1f, GUILayout.ExpandWidth(true));
             GUILayout.Label(Mathf.RoundToInt(v * 255f).ToString(), ValheimTheme.LabelSmall, GUILayout.Width(30));
             GUILayout.EndHorizontal();
-            // Snap to whole 0-255 steps so the value matches its label: 0.5 becomes 128/255, about
-            // 0.502.
-            return Mathf.Round(v * 255f) / 255f;
+            // A moved slider snaps to whole 0-255 steps so the value matches its label: 0.5 becomes
+            // 128/255, about 0.502. An untouched one gives the value back as it is.
+            return v == value ? value : Mathf.Round(v * 255f) / 255f;
         }
 
         private static void Section()

@@ -230,11 +230,11 @@ namespace UnityEngine
             return d.Control == GUI.Click ? !value : value;
         }
 
-        /// <summary>Returns the value the host set for this control, else the given one, kept within min and max.</summary>
+        /// <summary>Returns the value the host set for this control, kept within min and max, else the given one as it is, as an untouched Unity slider does.</summary>
         public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] options)
         {
             Drawn d = GUI.Control("slider", null, Next(100f, 12f, options), null);
-            d.Value = Mathf.Clamp(d.Control == GUI.Slide ? GUI.SlideValue : value, min, max);
+            d.Value = d.Control == GUI.Slide ? Mathf.Clamp(GUI.SlideValue, min, max) : value;
             d.Min = min;
             d.Max = max;
             return d.Value;

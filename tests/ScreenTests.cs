@@ -139,8 +139,11 @@ namespace PartyPlus.Tests
         [Fact]
         public void MenuShowsTheInvitePartyPlayersAndSettings()
         {
-            using var s = new Session(null, "start Midgard Alice", "join Bob 0 0 10 80 100", "join Carl", "rpc Bob Invite Alice", "key P");
+            using var s = new Session("[2 - Клиент]\nРазмер пинга = 1.23\nПорог малого здоровья = 1\n",
+                "start Midgard Alice", "join Bob 0 0 10 80 100", "join Carl", "rpc Bob Invite Alice", "key P");
             string menu = s.Run("screen");
+            // Opening the menu leaves values off the sliders' steps as they are.
+            Assert.Equal((1.23f, 1f, 0.72f), (PartyPlusPlugin.PingScale.Value, PartyPlusPlugin.HpLowThreshold.Value, PartyPlusPlugin.HpColor.Value.r));
             Assert.Contains("window «Пати» @750,240 420x600", menu);
             Assert.Contains("«Приглашение от Bob»", menu);
             Assert.Contains("«Ты не в пати. Пригласи кого-нибудь ниже.»", menu);
