@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -258,7 +259,7 @@ namespace PartyPlus
 
         private void DrawHud(float s)
         {
-            List<PartyMember> others = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(PartyClient.Members, m => !PartyClient.IsMe(m)));
+            List<PartyMember> others = PartyClient.Members.Where(m => !PartyClient.IsMe(m)).ToList();
             bool move = CanMoveHud;
 
             // During a drag the live position is used. Config is written only when the drag ends.
@@ -423,7 +424,7 @@ namespace PartyPlus
             GUILayout.Label("Игроки на сервере", ValheimTheme.Title);
             string me = Player.m_localPlayer.GetPlayerName();
             // Party membership is matched by name, the same key used for invites.
-            List<string> members = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(PartyClient.Members, m => m.Name));
+            List<string> members = PartyClient.Members.Select(m => m.Name).ToList();
             int shown = 0;
             foreach (var peer in ZNet.instance.GetPlayerList())
             {
