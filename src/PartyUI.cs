@@ -268,7 +268,7 @@ namespace PartyPlus
             int cardCount = Mathf.Max(1, others.Count);
             // At least one card tall, for the placeholder. Each card takes 56 = CardH + CardGap,
             // minus the last gap: 3 members give 3*56-6 = 162.
-            Rect area = new Rect(baseX, y, CardW, cardCount * 56f - 6f);
+            Rect area = new Rect(baseX, y, CardW, cardCount * (CardH + CardGap) - CardGap);
 
             if (move)
             {
@@ -308,8 +308,7 @@ namespace PartyPlus
                     ValheimTheme.DrawHpBar(new Rect(r.x + 10f, r.y + 27f, r.width - 20f, 15f), m.Hp, m.MaxHp, true);
                 }
 
-                // Step by CardH + CardGap.
-                y += 56f;
+                y += CardH + CardGap;
             }
         }
 
