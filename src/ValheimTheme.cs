@@ -61,7 +61,7 @@ namespace PartyPlus
 
             // A 5-pixel border matches the three frame rings plus a rivet corner in Framed's 16x16
             // texture, so the frame stays crisp while the centre stretches.
-            var rect7 = new RectOffset(5, 5, 5, 5);
+            var frameBorder = new RectOffset(5, 5, 5, 5);
 
             Window = new GUIStyle(GUI.skin.window)
             {
@@ -69,20 +69,20 @@ namespace PartyPlus
                 fontSize = 18,
                 fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.UpperCenter,
-                border = rect7,
+                border = frameBorder,
                 padding = new RectOffset(14, 14, 34, 14),
                 contentOffset = new Vector2(0f, 6f),
             };
             SetAll(Window, winTex, GoldBright);
 
-            Panel = new GUIStyle { border = rect7, normal = { background = bgTex } };
+            Panel = new GUIStyle { border = frameBorder, normal = { background = bgTex } };
 
             Button = new GUIStyle(GUI.skin.button)
             {
                 font = _font,
                 fontSize = 14,
                 fontStyle = FontStyle.Bold,
-                border = rect7,
+                border = frameBorder,
                 padding = new RectOffset(10, 10, 6, 6),
                 alignment = TextAnchor.MiddleCenter,
             };
@@ -129,14 +129,14 @@ namespace PartyPlus
             // = 1.
             float k = Mathf.Clamp01(hp / Mathf.Max(1f, max));
             // тёмный скруглённый корпус + внутренняя выемка + заливка
-            var outlineStyle = GetPill(Mathf.RoundToInt(r.height));
-            GUI.Box(r, GUIContent.none, outlineStyle.Outline);
+            var outerPill = GetPill(Mathf.RoundToInt(r.height));
+            GUI.Box(r, GUIContent.none, outerPill.Outline);
 
             // The fill is inset by 2 pixels on each side so the dark outline pill shows as a rim
             // around it.
             var inner = new Rect(r.x + 2f, r.y + 2f, r.width - 4f, r.height - 4f);
-            var innerStyle = GetPill(Mathf.RoundToInt(inner.height));
-            GUI.Box(inner, GUIContent.none, innerStyle.Back);
+            var innerPill = GetPill(Mathf.RoundToInt(inner.height));
+            GUI.Box(inner, GUIContent.none, innerPill.Back);
 
             if (k > 0f)
             {
@@ -148,7 +148,7 @@ namespace PartyPlus
                 // shape instead of being squashed. For example, at k 0.5 on a 100-pixel inner bar,
                 // only the left 50 pixels are shown.
                 GUI.BeginGroup(new Rect(inner.x, inner.y, inner.width * k, inner.height));
-                GUI.Box(new Rect(0f, 0f, inner.width, inner.height), GUIContent.none, innerStyle.Fill);
+                GUI.Box(new Rect(0f, 0f, inner.width, inner.height), GUIContent.none, innerPill.Fill);
                 GUI.EndGroup();
                 GUI.color = keep;
             }
