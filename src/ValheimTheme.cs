@@ -355,13 +355,12 @@ namespace PartyPlus
 
         private static Texture2D NewTex(int w, int h)
         {
-            var t = new Texture2D(w, h, TextureFormat.RGBA32, false)
+            return new Texture2D(w, h, TextureFormat.RGBA32, false)
             {
                 filterMode = FilterMode.Point,
                 wrapMode = TextureWrapMode.Clamp,
                 hideFlags = HideFlags.HideAndDontSave,
             };
-            return t;
         }
 
         /// <summary>
