@@ -122,7 +122,7 @@ namespace PartyPlus
             _harmony.PatchAll();
 
             gameObject.AddComponent<PartyUI>();
-            Logger.LogInfo("PartyPlus 1.6.1 загружен");
+            Logger.LogInfo($"{ModName} {ModVersion} загружен");
         }
 
         /// <summary>
